@@ -374,6 +374,7 @@ class Program
             if (possit(test))
             {
                 y++;
+                redraw();
             }
             else
             {

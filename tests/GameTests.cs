@@ -222,6 +222,19 @@ public class GameTests
     }
 
     [Fact]
+    public void ManyQuickDownPressesSettleThePieceInsideTheBoard()
+    {
+        using var game = new Game();
+        game.WaitFor(f => true);
+        game.Press(new string('s', 40), 5);
+        Thread.Sleep(1000);
+        var cells = game.Now();
+        Assert.True(game.Running);
+        Assert.Equal(0, cells.Count % 4);
+        Assert.Contains(19, cells.Select(c => c.Y));
+    }
+
+    [Fact]
     public void SpaceBringsANewPieceAndNothingSettles()
     {
         using var game = new Game();
