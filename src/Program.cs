@@ -420,16 +420,16 @@ class Program
             }
         }
 
-        // Builds the next orientation into Shape and checks it only against the side walls and the
-        // floor.
+        // Builds the next orientation into Shape, checks it against every side of the board and the
+        // settled blocks, and puts the cells of the current orientation back.
         bool canRotate()
         {
-            var test = Shape;
+            var test = Shape.ToArray();
             AS[chS](x, y, (dir + 1) % 4);
 
             foreach (var item in Shape)
             {
-                if (item.Item1 >= velikost.deska || item.Item1 < 0 || item.Item2 >= velikost.vyska)
+                if (item.Item1 >= velikost.deska || item.Item1 < 0 || item.Item2 >= velikost.vyska || item.Item2 < 0 || Place[item.Item1, item.Item2])
                 {
                     Shape = test;
                     return false;

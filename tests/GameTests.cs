@@ -235,6 +235,23 @@ public class GameTests
     }
 
     [Fact]
+    public void TurnIntoSettledBlocksIsRefused()
+    {
+        using var game = new Game();
+        game.Spawn(IsFlatLine);
+        game.Press("w");
+        game.Drop(c => c.Count == 8 && c.Count(d => d.X == 4 && d.Y >= 16) == 4);
+        game.Spawn(IsFlatLine);
+        game.Press("wd");
+        game.Drop(c => c.Where(d => d.X == 5).Max(d => d.Y) >= 17);
+        game.WaitFor(f => Cells(f).Where(d => d.X == 5).Max(d => d.Y) >= 18);
+        game.Press("w");
+        var cells = game.WaitFor(f => Cells(f).Any(c => c.Y < 10));
+        var settled = Cells(cells).Where(c => c.Y >= 10).OrderBy(c => c);
+        Assert.Equal(new[] { 4, 5 }.SelectMany(x => new[] { 16, 17, 18, 19 }.Select(y => (x, y))), settled);
+    }
+
+    [Fact]
     public void SpaceBringsANewPieceAndNothingSettles()
     {
         using var game = new Game();
