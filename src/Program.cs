@@ -389,7 +389,7 @@ class Program
         }
 
         // Scans the rows from the bottom up. Each full row is removed by copying every row above
-        // it down by one, and row 0 keeps its contents. The outer loop repeats the scan
+        // it down by one, and row 0 is emptied. The outer loop repeats the scan
         // velikost.vyska times, so rows that fill after a shift are also cleared.
         void delPlace(bool corr)
         {
@@ -408,11 +408,11 @@ class Program
                     }
                     if (corr == true)
                     {
-                        for (int i = xidx; i > 0; i--)
+                        for (int i = xidx; i >= 0; i--)
                         {
                             for (int j = 0; j < velikost.deska; j++)
                             {
-                                Place[j, i] = Place[j, i - 1];
+                                Place[j, i] = i > 0 && Place[j, i - 1];
                             }
                         }
                     }
