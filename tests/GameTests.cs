@@ -103,33 +103,22 @@ public class GameTests
         }
 
         // Throws pieces away until the one at the top is the wanted one.
-        public List<(int X, int Y)> Spawn(Func<List<(int X, int Y)>, bool> wanted)
+        public List<(int X, int Y)> Spawn(Func<List<(int X, int Y)>, bool> wanted) =>
+            PressUntil(" ", c => wanted(c.Where(d => d.Y < 10).ToList()));
+
+        // Presses the key until the board shows what it should lead to.
+        public List<(int X, int Y)> PressUntil(string key, Func<List<(int X, int Y)>, bool> done)
         {
             for (int tries = 0; tries < 100; tries++)
-            {
-                var piece = Now().Where(c => c.Y < 10).ToList();
-                if (wanted(piece))
-                {
-                    return piece;
-                }
-                Press(" ");
-            }
-            throw new TimeoutException("the wanted piece never came");
-        }
-
-        // Presses S until the board shows what the drop should end in.
-        public List<(int X, int Y)> Drop(Func<List<(int X, int Y)>, bool> done)
-        {
-            for (int tries = 0; tries < 60; tries++)
             {
                 var cells = Now();
                 if (done(cells))
                 {
                     return cells;
                 }
-                Press("s");
+                Press(key);
             }
-            throw new TimeoutException("the drop did not end as expected");
+            throw new TimeoutException($"'{key}' did not lead to the expected board");
         }
 
         public void Dispose()
@@ -185,15 +174,13 @@ public class GameTests
     {
         using var game = new Game();
         game.WaitFor(f => true);
-        game.Press("aaaa");
-        game.WaitFor(f => Cells(f).Min(c => c.X) == 0);
+        game.PressUntil("a", c => c.Min(d => d.X) == 0);
         game.Press("aa");
         var cells = game.Now();
         Assert.Equal(4, cells.Count);
         Assert.Equal(0, cells.Min(c => c.X));
 
-        game.Press("ddddddd");
-        game.WaitFor(f => Cells(f).Max(c => c.X) == 9);
+        game.PressUntil("d", c => c.Max(d => d.X) == 9);
         game.Press("dd");
         cells = game.Now();
         Assert.Equal(4, cells.Count);
@@ -217,7 +204,7 @@ public class GameTests
         game.Press("sssss");
         Assert.True(game.Now().Min(c => c.Y) - piece.Min(c => c.Y) >= 5);
 
-        var cells = game.Drop(c => c.Count == 8 && c.Count(d => d.Y >= 18) == 4 && c.Count(d => d.Y < 10) == 4);
+        var cells = game.PressUntil("s", c => c.Count == 8 && c.Count(d => d.Y >= 18) == 4 && c.Count(d => d.Y < 10) == 4);
         Assert.Contains(19, cells.Select(c => c.Y));
     }
 
@@ -240,11 +227,11 @@ public class GameTests
         using var game = new Game();
         game.Spawn(IsFlatLine);
         game.Press("w");
-        game.Drop(c => c.Count == 8 && c.Count(d => d.X == 4 && d.Y >= 16) == 4);
+        game.PressUntil("s", c => c.Count == 8 && c.Count(d => d.X == 4 && d.Y >= 16) == 4);
         game.Spawn(IsFlatLine);
         game.Press("wd");
-        game.Drop(c => c.Where(d => d.X == 5).Max(d => d.Y) >= 17);
-        game.WaitFor(f => Cells(f).Where(d => d.X == 5).Max(d => d.Y) >= 18);
+        game.PressUntil("s", c => c.Any(d => d.X == 5 && d.Y >= 17));
+        game.WaitFor(f => Cells(f).Any(d => d.X == 5 && d.Y >= 18));
         game.Press("w");
         var cells = game.WaitFor(f => Cells(f).Any(c => c.Y < 10));
         var settled = Cells(cells).Where(c => c.Y >= 10).OrderBy(c => c);
@@ -267,13 +254,13 @@ public class GameTests
     {
         using var game = new Game();
         game.Spawn(IsFlatLine);
-        game.Press("aaa");
-        game.Drop(c => Row(c, 19).SequenceEqual(new[] { 0, 1, 2, 3 }) && c.Count == 8);
+        game.PressUntil("a", c => c.Min(d => d.X) == 0);
+        game.PressUntil("s", c => Row(c, 19).SequenceEqual(new[] { 0, 1, 2, 3 }) && c.Count == 8);
         game.Spawn(IsFlatLine);
-        game.Press("ddd");
-        game.Drop(c => Row(c, 19).SequenceEqual(new[] { 0, 1, 2, 3, 6, 7, 8, 9 }) && c.Count == 12);
+        game.PressUntil("d", c => c.Max(d => d.X) == 9);
+        game.PressUntil("s", c => Row(c, 19).SequenceEqual(new[] { 0, 1, 2, 3, 6, 7, 8, 9 }) && c.Count == 12);
         game.Spawn(IsSquare);
-        var cells = game.Drop(c => c.Count(d => d.Y >= 10) == 2);
+        var cells = game.PressUntil("s", c => c.Count(d => d.Y >= 10) == 2);
         Assert.Equal(new[] { 4, 5 }, Row(cells, 19));
     }
 }
