@@ -5,7 +5,7 @@ using System.Threading;
 /// <summary>
 /// The board lives in Place, indexed [column, row], with row 0 at the top and y growing downward.
 /// Input runs on the main thread and the falling loop on a background thread, both sharing the
-/// locals below.
+/// locals below under stateLock.
 /// </summary>
 class Program
 {
@@ -28,6 +28,8 @@ class Program
 
         bool dirp = false;
 
+        var stateLock = new object();
+
         // Stays at -1 until newShape runs. stateUpdate calls newShape before its first redraw, so
         // AS is never indexed with -1.
         int chS = -1;
@@ -43,6 +45,7 @@ class Program
         while (true)
         {
             ConsoleKey vstup = Console.ReadKey(true).Key;
+            Monitor.Enter(stateLock);
             if (vstup == ConsoleKey.W || vstup == ConsoleKey.UpArrow)
             {
                 if (canRotate())
@@ -54,8 +57,8 @@ class Program
             }
             else if (vstup == ConsoleKey.D || vstup == ConsoleKey.RightArrow)
             {
-                // TShape is the current piece moved one column right. move_side tests it later and
-                // moves the piece only if the test passes.
+                // TShape is the current piece moved one column right. move_side builds it again from
+                // the position at that tick, tests it and moves the piece only if the test passes.
                 for (int idx = 0; idx < Shape.Length; idx++)
                 {
                     TShape[idx].Item1 = Shape[idx].Item1 + 1;
@@ -81,6 +84,7 @@ class Program
                 // Spacebar throws the current piece away and spawns a new one.
                 newShape();
             }
+            Monitor.Exit(stateLock);
         }
 
         void newShape()
@@ -365,6 +369,7 @@ class Program
         // into Place, clears full rows and spawns a new piece.
         void s()
         {
+            redraw();
             var test = new (int, int)[4];
             for (int idx = 0; idx < Shape.Length; idx++)
             {
@@ -441,7 +446,8 @@ class Program
 
         void rotate()
         {
-            if (dirp)
+            // The turn is tested again, as the piece may have moved since the key was read.
+            if (dirp && canRotate())
             {
                 // Keeps dir in the range 0 to 3, so 3 wraps back to 0.
                 if (dir < 3)
@@ -452,14 +458,20 @@ class Program
                 {
                     dir = 0;
                 }
-                dirp = false;
             }
+            dirp = false;
         }
 
         void move_side()
         {
             // Applies a pending sideways move only when the shifted cells are free, and clears the
-            // request either way.
+            // request either way. The shifted cells are built from the current position and turn.
+            redraw();
+            for (int idx = 0; idx < Shape.Length; idx++)
+            {
+                TShape[idx].Item1 = Shape[idx].Item1 + (move == 1 ? -1 : 1);
+                TShape[idx].Item2 = Shape[idx].Item2;
+            }
             if (move == 1 && possit(TShape))
             {
                 x--;
@@ -484,14 +496,18 @@ class Program
                 {
                     // Draws first and then applies input, so a move or turn shows up on the next
                     // tick.
+                    Monitor.Enter(stateLock);
                     redraw();
                     canvas();
                     rotate();
                     move_side();
+                    Monitor.Exit(stateLock);
                     Thread.Sleep(50);
                     i++;
                 }
+                Monitor.Enter(stateLock);
                 s();
+                Monitor.Exit(stateLock);
                 i = 0;
             }
         }

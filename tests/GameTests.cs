@@ -185,6 +185,13 @@ public class GameTests
         cells = game.Now();
         Assert.Equal(4, cells.Count);
         Assert.Equal(9, cells.Max(c => c.X));
+
+        game.Spawn(IsFlatLine);
+        game.Press("w");
+        game.PressUntil("d", c => c.Count(d => d.X == 8 && d.Y < 12) == 4);
+        game.Press("wd", 0);
+        cells = Cells(game.WaitFor(f => Cells(f).Where(c => c.Y < 12).Select(c => c.Y).Distinct().Count() == 1));
+        Assert.Equal(new[] { 6, 7, 8, 9 }, Row(cells, cells.Min(c => c.Y)));
     }
 
     [Fact]
@@ -194,6 +201,12 @@ public class GameTests
         var (width, height) = Box(game.Spawn(p => !IsSquare(p)));
         game.Press("w");
         game.WaitFor(f => Cells(f).Count == 4 && Box(Cells(f)) == (height, width));
+
+        game.Spawn(IsFlatLine);
+        game.PressUntil("s", c => c.All(d => d.Y >= 14));
+        game.WaitFor(f => Cells(f).All(d => d.Y == 17));
+        game.Press("ws", 0);
+        game.WaitFor(f => Cells(f).Count == 8);
     }
 
     [Fact]
