@@ -379,7 +379,6 @@ class Program
             if (possit(test))
             {
                 y++;
-                redraw();
             }
             else
             {
