@@ -33,8 +33,16 @@ public class GameTests
             info.ArgumentList.Add("/dev/null");
             info.Environment["TERM"] = "xterm";
             process = Process.Start(info);
-            process.OutputDataReceived += (_, e) => Read(e.Data ?? "");
-            process.BeginOutputReadLine();
+            // Its own thread, as the thread pool can leave a callback waiting for most of a second
+            // while the tests keep it busy, and the frames would come in late.
+            new Thread(() =>
+            {
+                string line;
+                while ((line = process.StandardOutput.ReadLine()) != null)
+                {
+                    Read(line);
+                }
+            }) { IsBackground = true }.Start();
         }
 
         void Read(string line)
