@@ -399,20 +399,19 @@ class Program
         {
             for (int idx = 0; idx < velikost.vyska; idx++)
             {
-                // Despite its name, xidx walks the rows here, and yidx walks the columns.
-                for (int xidx = velikost.vyska - 1; xidx >= 0; xidx--)
+                for (int yidx = velikost.vyska - 1; yidx >= 0; yidx--)
                 {
                     corr = true;
-                    for (int yidx = 0; yidx < velikost.deska; yidx++)
+                    for (int xidx = 0; xidx < velikost.deska; xidx++)
                     {
-                        if (Place[yidx, xidx] == false)
+                        if (Place[xidx, yidx] == false)
                         {
                             corr = false;
                         }
                     }
                     if (corr == true)
                     {
-                        for (int i = xidx; i >= 0; i--)
+                        for (int i = yidx; i >= 0; i--)
                         {
                             for (int j = 0; j < velikost.deska; j++)
                             {
