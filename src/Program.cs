@@ -382,12 +382,11 @@ class Program
             }
             else
             {
-                bool corr = true;
                 foreach (var item in Shape)
                 {
                     Place[item.Item1, item.Item2] = true;
                 }
-                delPlace(corr);
+                delPlace();
                 newShape();
             }
         }
@@ -395,13 +394,13 @@ class Program
         // Scans the rows from the bottom up. Each full row is removed by copying every row above
         // it down by one, and row 0 is emptied. The outer loop repeats the scan
         // velikost.vyska times, so rows that fill after a shift are also cleared.
-        void delPlace(bool corr)
+        void delPlace()
         {
             for (int idx = 0; idx < velikost.vyska; idx++)
             {
                 for (int yidx = velikost.vyska - 1; yidx >= 0; yidx--)
                 {
-                    corr = true;
+                    bool corr = true;
                     for (int xidx = 0; xidx < velikost.deska; xidx++)
                     {
                         if (Place[xidx, yidx] == false)
