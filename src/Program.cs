@@ -22,7 +22,7 @@ class Program
         // Holds the four cells of the falling piece. Dblesk and Dblesk2 replace this array, while
         // the other builders overwrite it in place.
         var Shape = new (int, int)[4];
-        (int, int)[] TShape = new (int, int)[4];
+        (int, int)[] TShape = new (int, int)[Shape.Length];
 
         var Place = new bool[velikost.deska, velikost.vyska];
 
@@ -344,7 +344,7 @@ class Program
                     }
                     // A cell of the falling piece replaces the two characters just added for that
                     // cell.
-                    for (int idx = 0; idx < 4; idx++)
+                    for (int idx = 0; idx < Shape.Length; idx++)
                     {
                         if (Shape[idx].Item1 == xidx && Shape[idx].Item2 == yidx)
                         {
@@ -370,7 +370,7 @@ class Program
         void s()
         {
             redraw();
-            var test = new (int, int)[4];
+            var test = new (int, int)[Shape.Length];
             for (int idx = 0; idx < Shape.Length; idx++)
             {
                 test[idx].Item1 = Shape[idx].Item1;
